@@ -72,7 +72,7 @@ namespace Ch592FirmwareTool {
                     string line=lines[l].Trim(); if(line.Length==0) continue;
                     string where=path+": line "+(l+1)+": ";
                     byte[] r;
-                    if(line.Length<11 || line[0]!=':' || line.Length%2==0) throw new InvalidDataException(where+"malformed record");
+                    if(line.Length<11 || line[0]!=':') throw new InvalidDataException(where+"malformed record");
                     try{ r=Convert.FromHexString(line.AsSpan(1)); } catch(FormatException){ throw new InvalidDataException(where+"malformed record"); }
                     if(r.Length!=r[0]+5) throw new InvalidDataException(where+"record length does not match its count");
                     int sum=0; foreach(byte b in r) sum+=b;
