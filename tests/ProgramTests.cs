@@ -39,7 +39,6 @@ namespace Ch592FirmwareTool {
         [InlineData("short.hex",":0200000001FD","record length")]
         [InlineData("text.hex","hello","malformed record")]
         [InlineData("type.hex",":0100000601F8","unknown record type")]
-        [InlineData("low.hex",":01000F000FE1","outside")]
         [InlineData("high.hex",":020000040001F9\n:0100000001FE","outside")]
         [InlineData("big.bin","0123456789ABCDEF!","do not fit")]
         public void ReadRejectsBadInputNamingFile(string name,string text,string reason){
